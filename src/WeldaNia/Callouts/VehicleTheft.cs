@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using Rage;
-using Rage.Attributes;
 using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
 using WeldaNia.Utils;
