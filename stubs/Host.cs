@@ -29,6 +29,8 @@ namespace GameHost
 
         public static Callout RunningCallout => Functions.Running;
 
+        public static IEnumerable<string> RegisteredCallouts => Functions.Callouts.Keys;
+
         // Everything the game shows: one tagged line on stdout, kept for tests. Colour codes go.
         internal static void Print(string tag, string text)
         {

@@ -85,7 +85,7 @@ namespace WeldaNia.Utils
         public static Vector3 GetStreetSpawnPoint()
         {
             // Near the player but on a road
-            return GetSafeVehicleSpawnPoint(Game.LocalPlayer.Character.Position.Around(250f + Rng.Next(150)));
+            return GetStreetSpawnPoint(Main.SpawnDistMin, Main.SpawnDistMax);
         }
 
         public static Vector3 GetUrbanSpawnPoint()
