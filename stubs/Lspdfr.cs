@@ -81,8 +81,8 @@ namespace LSPD_First_Response.Mod.Callouts
             Probability = probability;
         }
 
-        public string Name { get; }
-        public CalloutProbability Probability { get; }
+        internal string Name { get; }
+        internal CalloutProbability Probability { get; }
     }
 
     public abstract class Callout

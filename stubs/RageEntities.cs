@@ -44,7 +44,7 @@ namespace Rage
             Name = name;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         public void SetRelationshipWith(RelationshipGroup other, Relationship relationship)
         {
@@ -59,7 +59,7 @@ namespace Rage
             Name = name;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         public static implicit operator WeaponAsset(string name) => new WeaponAsset(name);
     }
@@ -71,7 +71,7 @@ namespace Rage
             Name = name;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         public static implicit operator AnimationDictionary(string name) => new AnimationDictionary(name);
     }
@@ -94,8 +94,8 @@ namespace Rage
         }
 
         public int Id { get; }
-        public string Kind { get; }
-        public string Model { get; }
+        internal string Kind { get; }
+        internal string Model { get; }
         public float Heading { get; set; }
         public int Health { get; set; }
         public bool IsPersistent { get; set; }
@@ -222,7 +222,7 @@ namespace Rage
             Add();
         }
 
-        public int Id { get; private set; }
+        internal int Id { get; private set; }
         public Color Color { get; set; } = Color.White;
         public float Alpha { get; set; } = 1f;
         public bool IsRouteEnabled { get; set; }

@@ -40,10 +40,10 @@ namespace RAGENativeUI
             Subtitle = subtitle;
         }
 
-        public string Title { get; }
-        public string Subtitle { get; }
+        internal string Title { get; }
+        internal string Subtitle { get; }
         public List<UIMenuItem> MenuItems { get; } = new List<UIMenuItem>();
-        public int CurrentSelection { get; set; }
+        internal int CurrentSelection { get; set; }
 
         internal UIMenu ParentMenu { get; set; }
         internal Color BannerColor { get; private set; }
@@ -142,8 +142,8 @@ namespace RAGENativeUI.Elements
             Description = description;
         }
 
-        public string Text { get; set; }
-        public string Description { get; set; }
+        public string Text { get; }
+        internal string Description { get; }
         public string RightLabel { get; set; }
         public bool Enabled { get; set; } = true;
 
