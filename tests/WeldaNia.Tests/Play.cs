@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using GameHost;
 using Rage;
-using WeldaNia;
 using Xunit;
 
 // The game world and Main's settings are static: one test at a time.
