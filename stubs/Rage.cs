@@ -38,9 +38,10 @@ namespace Rage
     {
         internal static readonly List<Entity> Entities = new List<Entity>();
         internal static readonly List<Blip> Blips = new List<Blip>();
-        internal static int NextId = 1;
+        internal static int NextId;
 
-        public static System.DateTime DateTime { get; set; } = new System.DateTime(2000, 1, 1, 12, 0, 0);
+        // Host.Reset() sets the game clock (12:00) and the first id.
+        public static System.DateTime DateTime { get; set; }
 
         // No map here: the street position nearest to p is p itself.
         public static Vector3 GetNextPositionOnStreet(Vector3 position) => position;
