@@ -67,6 +67,7 @@ namespace WeldaNia
         private static UIMenu _quickActionsMenu;
         private static UIMenu _calloutInfoMenu;
         private static UIMenu _calloutHistoryMenu;
+        private GameFiber _processFiber;
 
         #endregion
 
@@ -88,7 +89,7 @@ namespace WeldaNia
                 LoadSettings();
                 RegisterCallouts();
                 SetupGUI();
-                GameFiber.StartNew(ProcessLoop);
+                if (_processFiber == null) _processFiber = GameFiber.StartNew(ProcessLoop);
                 Game.DisplayNotification("web_lossantospolicedept", "web_lossantospolicedept",
                     "~b~Owl's Callouts", "~g~Loaded",
                     "30 callouts active. Press ~y~" + _menuKey.ToString() + "~w~ to open menu.");

@@ -31,6 +31,19 @@ namespace WeldaNia.Tests
         }
 
         [Fact]
+        public void Going_on_duty_again_keeps_one_menu_loop()
+        {
+            Play.OnDuty();
+            Host.SetDuty(false);
+            Host.SetDuty(true);
+            Host.Tick();
+            Play.Keys(Keys.F8);
+
+            Assert.Equal("[menu] Owl's Callouts - Management Panel (30 Callouts)", Play.MenuTitle);
+            Assert.DoesNotContain(Host.Output.Skip(Host.Output.LastIndexOf(Play.MenuTitle)), l => l.EndsWith(" closed"));
+        }
+
+        [Fact]
         public void Settings_are_applied_when_going_on_duty()
         {
             Play.OnDuty("[General]", "OpenMenuKey=F9", "DefaultResponseCode=2", "AutoEMS=true",
