@@ -111,7 +111,7 @@ namespace WeldaNia.Callouts
         {
             base.Process();
             if (!_isActive || _resolved) return;
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_onScene && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Subjects have left the area. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

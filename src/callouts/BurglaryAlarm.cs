@@ -101,7 +101,7 @@ namespace WeldaNia.Callouts
             if (!_isActive || _resolved) return;
 
             // Safety timeout: 5 minutes
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_checkedBuilding && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Suspects have fled the area. Unable to locate. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

@@ -87,7 +87,7 @@ namespace WeldaNia.Callouts
             }
 
             // Safety timeout: 5 minutes
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Tow truck has arrived and handled the scene. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Disabled Vehicle");

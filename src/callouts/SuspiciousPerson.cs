@@ -80,7 +80,7 @@ namespace WeldaNia.Callouts
             if (!_isActive || _resolved)
                 return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Subject has left the area. Unable to locate. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

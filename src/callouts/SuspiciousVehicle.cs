@@ -87,7 +87,7 @@ namespace WeldaNia.Callouts
             if (!_isActive || _resolved)
                 return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Vehicle has left the area. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Suspicious Vehicle");

@@ -102,7 +102,7 @@ namespace WeldaNia.Callouts
             base.Process();
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Scene has been cleared by other units. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Traffic Accident");

@@ -10,7 +10,8 @@ namespace WeldaNia.Tests
     public class CalloutTests
     {
         // Each callout from dispatch to Code 4: talk (Y) to the spawned entities in the order the
-        // callout asks (indexes in creation order), then, whichever reaction came up, leave the
+        // callout asks (indexes in creation order), let five minutes pass (the call does not time
+        // out once the player deals with it), then, whichever reaction came up, leave the
         // scene when told to observe and decide, else arrest the suspect.
         [Theory]
         [InlineData("[OC] Domestic Disturbance", new[] { 0 }, 0)]
@@ -56,6 +57,7 @@ namespace WeldaNia.Tests
 
             var spawned = Host.Entities.ToList();
             Play.TalkTo(spawned, talkTo);
+            Play.FiveMinutesPass();
             if (Host.RunningCallout != null)
             {
                 if (Play.LastSubtitle.Contains("Observe the scene")) Play.LeaveScene();
@@ -71,6 +73,19 @@ namespace WeldaNia.Tests
             Assert.Equal(completed + 1, Statistics.GetCompleted(name));
             // Stolen Plate Report's fleeing driver ends the call as the pursuit starts.
             Assert.Matches("Code 4|fleeing!", Play.LastSubtitle);
+        }
+
+        [Fact]
+        public void A_call_nobody_reaches_in_five_minutes_times_out_as_failed()
+        {
+            Play.OnDuty();
+            int failed = Statistics.GetFailed("[OC] Vandalism");
+            Host.OfferCallout("Vandalism");
+            Play.FiveMinutesPass();
+
+            Assert.Null(Host.RunningCallout);
+            Assert.Equal(failed + 1, Statistics.GetFailed("[OC] Vandalism"));
+            Assert.Equal("[OC] Vandalism - Timed Out", Main.CalloutHistory[0]);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GameHost;
 using Rage;
@@ -52,6 +54,16 @@ namespace WeldaNia.Tests
                 Host.Goto(spawned[i].Id);
                 Keys(System.Windows.Forms.Keys.Y);
             }
+        }
+
+        // Five minutes (and a second) pass since the running callout was accepted, then a tick.
+        public static void FiveMinutesPass()
+        {
+            object callout = Host.RunningCallout;
+            if (callout == null) return;
+            FieldInfo start = callout.GetType().GetField("_calloutStartTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            start.SetValue(callout, (DateTime)start.GetValue(callout) - TimeSpan.FromSeconds(301));
+            Host.Tick();
         }
 
         // Drives 300 m away from the call.

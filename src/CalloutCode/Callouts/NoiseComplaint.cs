@@ -93,7 +93,7 @@ namespace WeldaNia.Callouts
 
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Party has dispersed on its own. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

@@ -83,7 +83,7 @@ namespace WeldaNia.Callouts
 
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Individual left the area on their own. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Panhandler Complaint");

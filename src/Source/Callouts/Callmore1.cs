@@ -73,7 +73,7 @@ namespace WeldaNia.Callouts
             if (!_isActive || _resolved) return;
 
             // Check timeout
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > CALLOUT_TIMEOUT)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > CALLOUT_TIMEOUT)
             {
                 Game.DisplaySubtitle("~y~Suspect left the area. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

@@ -86,7 +86,7 @@ namespace WeldaNia.Callouts
             base.Process();
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Parties have dispersed from the area. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

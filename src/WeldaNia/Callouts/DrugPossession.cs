@@ -101,7 +101,7 @@ namespace WeldaNia.Callouts
 
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_spokeToSuspect && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Other unit has handled the stop. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

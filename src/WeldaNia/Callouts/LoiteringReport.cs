@@ -74,7 +74,7 @@ namespace WeldaNia.Callouts
             base.Process();
 
             if (!_isActive || _resolved) return;
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
             {
                 Game.DisplaySubtitle("~y~Group dispersed on their own. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Loitering Report");

@@ -69,7 +69,7 @@ namespace WeldaNia.Callouts
             base.Process();
 
             if (!_isActive || _resolved) return;
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
+            if (_dialogueStage == 0 && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
             {
                 Game.DisplaySubtitle("~y~Individual has left the area on their own. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Mental Health Crisis");

@@ -70,7 +70,7 @@ namespace WeldaNia.Callouts
         {
             base.Process();
             if (!_isActive || _resolved) return;
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300) { Game.DisplaySubtitle("~y~Subjects left the area. Code 4.", 4000); Statistics.RecordFailed("[OC] Road Rage Incident"); End(); return; }
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300) { Game.DisplaySubtitle("~y~Subjects left the area. Code 4.", 4000); Statistics.RecordFailed("[OC] Road Rage Incident"); End(); return; }
             if ((_driver1 == null || !_driver1.Exists() || _driver1.IsDead) && (_driver2 == null || !_driver2.Exists() || _driver2.IsDead)) { Statistics.RecordFailed("[OC] Road Rage Incident"); End(); return; }
 
             if (!_onScene && _driver1 != null && _driver1.Exists() && CalloutHelpers.IsPlayerNear(_driver1.Position, 20))

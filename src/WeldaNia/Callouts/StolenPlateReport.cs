@@ -81,7 +81,7 @@ namespace WeldaNia.Callouts
             base.Process();
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
+            if (!_checked && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300)
             {
                 Game.DisplaySubtitle("~y~Vehicle has left the area. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Stolen Plate Report");

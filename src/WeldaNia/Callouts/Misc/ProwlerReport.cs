@@ -82,7 +82,7 @@ namespace WeldaNia.Callouts
             base.Process();
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
+            if (!_spoke && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300.0)
             {
                 Game.DisplaySubtitle("~y~Individual has left the area. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);

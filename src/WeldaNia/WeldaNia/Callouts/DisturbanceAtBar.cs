@@ -95,7 +95,7 @@ namespace WeldaNia.Callouts
             base.Process();
             if (!_isActive || _resolved) return;
 
-            if ((DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300) {
+            if (!_spokeToWitness && (DateTime.UtcNow - _calloutStartTime).TotalSeconds > 300) {
                 Game.DisplaySubtitle("~y~Subjects dispersed. Code 4.", 4000);
                 Statistics.RecordFailed(CalloutName);
                 Main.RecordCalloutHistory(CalloutName, "Timed Out");
