@@ -109,6 +109,8 @@ namespace WeldaNia
             AutoEmsEnabled = ini.ReadBoolean("General", "AutoEMS", false);
             SpawnDistanceSetting = ini.ReadInt32("General", "SpawnDistance", 1);
             CalloutFrequencySetting = ini.ReadInt32("General", "CalloutFrequency", 1);
+            if (SpawnDistanceSetting < 0 || SpawnDistanceSetting > 2) SpawnDistanceSetting = 1;
+            if (CalloutFrequencySetting < 0 || CalloutFrequencySetting > 2) CalloutFrequencySetting = 1;
             ApplySpawnDistance();
 
             // Load per-callout toggles from INI.

@@ -119,8 +119,8 @@ namespace WeldaNia.Callouts
                     Statistics.RecordCompleted(CalloutName);
                     Main.RecordCalloutHistory(CalloutName, "Suspect Gone");
                     End();
+                    return;
                 }
-                return;
             }
 
             if (_waitingForPlayer)

@@ -91,7 +91,7 @@ namespace WeldaNia.Callouts
                 return;
             }
 
-            if (_panhandler == null || !_panhandler.Exists() || _panhandler.IsDead)
+            if (_panhandler == null || !_panhandler.Exists() || (_panhandler.IsDead && !_spoke))
             {
                 Statistics.RecordFailed("[OC] Panhandler Complaint");
                 End();

@@ -94,10 +94,15 @@ namespace WeldaNia.Callouts
                 {
                     _resolved = true;
                     if (_suspect != null && _suspect.Exists() && _suspect.IsDead)
+                    {
                         Game.DisplaySubtitle("~r~Suspect is down. Vehicle recovered. Code 4.", 4000);
+                        Statistics.RecordCompleted("[OC] Vehicle Theft");
+                    }
                     else
+                    {
                         Game.DisplaySubtitle("~y~Lost visual on suspect. Code 4.", 4000);
-                    Statistics.RecordFailed("[OC] Vehicle Theft");
+                        Statistics.RecordFailed("[OC] Vehicle Theft");
+                    }
                     End();
                     return;
                 }
