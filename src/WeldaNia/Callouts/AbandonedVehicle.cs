@@ -44,8 +44,8 @@ namespace WeldaNia.Callouts
             _calloutStartTime = DateTime.UtcNow;
 
             // 0 = accident damage, 1 = stolen/warrant hit, 2 = just broken down
-            int s = CalloutHelpers.RandomPercent();
-            _scenario = s < 33 ? 0 : s < 66 ? 1 : 2;
+            int roll = CalloutHelpers.RandomPercent();
+            _scenario = roll < 33 ? 0 : roll < 66 ? 1 : 2;
 
             string[] models  = { "EMPEROR", "PRIMO", "STANIER", "WASHINGTON", "ASEA" };
             string modelName = models[new Random().Next(models.Length)];

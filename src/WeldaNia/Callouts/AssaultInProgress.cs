@@ -54,8 +54,8 @@ namespace WeldaNia.Callouts
             else _suspectReaction = 4; // aggressive
 
             // Victim
-            var vs = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
-            _victim = new Ped(CalloutHelpers.GetRandomMaleModel(), vs, 0f);
+            var victimSpawn = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
+            _victim = new Ped(CalloutHelpers.GetRandomMaleModel(), victimSpawn, 0f);
             if (_victim != null && _victim.Exists())
             {
                 _victim.IsPersistent = true;
@@ -63,8 +63,8 @@ namespace WeldaNia.Callouts
             }
 
             // Attacker
-            var asp = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint.Around(1.5f));
-            _attacker = new Ped(CalloutHelpers.GetRandomMaleModel(), asp, 180f);
+            var attackerSpawn = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint.Around(1.5f));
+            _attacker = new Ped(CalloutHelpers.GetRandomMaleModel(), attackerSpawn, 180f);
             if (_attacker != null && _attacker.Exists())
             {
                 _attacker.IsPersistent = true;
@@ -81,8 +81,8 @@ namespace WeldaNia.Callouts
             }
 
             // Witness
-            var ws = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint.Around(8f));
-            _witness = new Ped(CalloutHelpers.GetRandomFemaleModel(), ws, 0f);
+            var witnessSpawn = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint.Around(8f));
+            _witness = new Ped(CalloutHelpers.GetRandomFemaleModel(), witnessSpawn, 0f);
             if (_witness != null && _witness.Exists())
             {
                 _witness.IsPersistent = true;

@@ -49,11 +49,11 @@ namespace WeldaNia.Callouts
             for (int i = 0; i < 4; i++)
             {
                 Vector3 spawnPos = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint.Around(2f));
-                var loiter = new Ped(CalloutHelpers.GetRandomMaleModel(), spawnPos, heading + (i * 45f));
-                loiter.IsPersistent = true;
-                loiter.BlockPermanentEvents = true;
-                NativeFunction.Natives.TASK_START_SCENARIO_IN_PLACE(loiter, scenarios[i], 0, true);
-                _loiterers.Add(loiter);
+                var loiterer = new Ped(CalloutHelpers.GetRandomMaleModel(), spawnPos, heading + (i * 45f));
+                loiterer.IsPersistent = true;
+                loiterer.BlockPermanentEvents = true;
+                NativeFunction.Natives.TASK_START_SCENARIO_IN_PLACE(loiterer, scenarios[i], 0, true);
+                _loiterers.Add(loiterer);
             }
             _blip = new Blip(_loiterers[0]) { Color = Color.Yellow };
             _blip.IsRouteEnabled = true;

@@ -68,10 +68,10 @@ namespace WeldaNia.Callouts
                 _vehicle2.Deform(_vehicle2.GetOffsetPosition(new Vector3(0f, 2.5f, 0f)), 500f, 300f);
             }
 
-            var pedA = CalloutHelpers.GetSafePedSpawnPoint(safeSpawn.Around(2f));
-            _driver1 = new Ped(CalloutHelpers.GetRandomMaleModel(), pedA, 0f);
-            var pedB = CalloutHelpers.GetSafePedSpawnPoint(safeSpawn.Around(3f));
-            _driver2 = new Ped(CalloutHelpers.GetRandomFemaleModel(), pedB, 90f);
+            var driver1Spawn = CalloutHelpers.GetSafePedSpawnPoint(safeSpawn.Around(2f));
+            _driver1 = new Ped(CalloutHelpers.GetRandomMaleModel(), driver1Spawn, 0f);
+            var driver2Spawn = CalloutHelpers.GetSafePedSpawnPoint(safeSpawn.Around(3f));
+            _driver2 = new Ped(CalloutHelpers.GetRandomFemaleModel(), driver2Spawn, 90f);
 
             if (_driver1 != null && _driver1.Exists())
             {
@@ -110,9 +110,9 @@ namespace WeldaNia.Callouts
                 return;
             }
 
-            bool driverDown = _driver1 == null || !_driver1.Exists() || _driver1.IsDead;
+            bool driver1Down = _driver1 == null || !_driver1.Exists() || _driver1.IsDead;
             bool driver2Down = _driver2 == null || !_driver2.Exists() || _driver2.IsDead;
-            if (driverDown && driver2Down && _onScene)
+            if (driver1Down && driver2Down && _onScene)
             {
                 Game.DisplaySubtitle("~r~Both drivers are down. Code 4.", 4000);
                 Statistics.RecordFailed("[OC] Traffic Accident");

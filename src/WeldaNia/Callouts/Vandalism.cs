@@ -44,8 +44,8 @@ namespace WeldaNia.Callouts
             _calloutStartTime = DateTime.UtcNow;
             _scenario = CalloutHelpers.GetSuspectReaction();
 
-            Vector3 sl = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
-            _suspect = new Ped(CalloutHelpers.GetRandomMaleModel(), sl, 0f);
+            Vector3 suspectSpawn = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
+            _suspect = new Ped(CalloutHelpers.GetRandomMaleModel(), suspectSpawn, 0f);
             if (_suspect != null && _suspect.Exists())
             {
                 _suspect.IsPersistent = true;
@@ -53,7 +53,7 @@ namespace WeldaNia.Callouts
                 NativeFunction.Natives.TASK_START_SCENARIO_IN_PLACE(_suspect, "WORLD_HUMAN_SMOKING", 0, true);
             }
 
-            _sprayCanProp = CalloutHelpers.SpawnEvidenceProp("prop_cs_spray_can", sl.Around(1f));
+            _sprayCanProp = CalloutHelpers.SpawnEvidenceProp("prop_cs_spray_can", suspectSpawn.Around(1f));
 
             _blip = new Blip(_spawnPoint, 30f) { Color = Color.Yellow, Alpha = 0.5f };
             if (_blip != null && _blip.Exists()) _blip.IsRouteEnabled = true;

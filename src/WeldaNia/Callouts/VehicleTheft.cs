@@ -41,8 +41,8 @@ namespace WeldaNia.Callouts
             _isActive = true;
             _calloutStartTime = DateTime.UtcNow;
 
-            Vector3 vs = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
-            _victim = new Ped(CalloutHelpers.GetRandomFemaleModel(), vs, 0f);
+            Vector3 victimSpawn = CalloutHelpers.GetSafePedSpawnPoint(_spawnPoint);
+            _victim = new Ped(CalloutHelpers.GetRandomFemaleModel(), victimSpawn, 0f);
             if (_victim != null && _victim.Exists())
             {
                 _victim.IsPersistent = true;

@@ -59,8 +59,8 @@ namespace WeldaNia.Utils
                 new Vector3(70f,   -1920f, 21f),   // Chamberlain Hills
                 new Vector3(-1100f,-1500f, 5f),    // Vespucci Canals
             };
-            var base_ = spots[Rng.Next(spots.Length)];
-            return GetSafePedSpawnPoint(base_.Around(50f));
+            var spot = spots[Rng.Next(spots.Length)];
+            return GetSafePedSpawnPoint(spot.Around(50f));
         }
 
         public static Vector3 GetCommercialSpawnPoint()
@@ -78,8 +78,8 @@ namespace WeldaNia.Utils
                 new Vector3(2557f,  382f,  108f),  // Hippy mall
                 new Vector3(-1305f, -394f, 36f),   // Vespucci strip
             };
-            var base_ = spots[Rng.Next(spots.Length)];
-            return GetSafePedSpawnPoint(base_.Around(30f));
+            var spot = spots[Rng.Next(spots.Length)];
+            return GetSafePedSpawnPoint(spot.Around(30f));
         }
 
         public static Vector3 GetStreetSpawnPoint()
@@ -102,8 +102,8 @@ namespace WeldaNia.Utils
                 new Vector3(1137f, -368f,  67f),   // Mirror Park
                 new Vector3(-1595f,-569f,  25f),   // Great Ocean Hwy
             };
-            var base_ = spots[Rng.Next(spots.Length)];
-            return GetSafePedSpawnPoint(base_.Around(40f));
+            var spot = spots[Rng.Next(spots.Length)];
+            return GetSafePedSpawnPoint(spot.Around(40f));
         }
 
         public static Vector3 GetStreetSpawnPoint(float minDist, float maxDist)
