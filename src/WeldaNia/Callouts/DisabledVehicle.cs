@@ -44,7 +44,7 @@ namespace WeldaNia.Callouts
             _isActive = true;
             _calloutStartTime = DateTime.UtcNow;
 
-            _stolen = (CalloutHelpers.Roll(20));
+            _stolen = CalloutHelpers.Roll(20);
 
             Vector3 vehPos = CalloutHelpers.GetSafeVehicleSpawnPoint(_spawnPoint);
             _vehicle = new Vehicle("MINIVAN", vehPos, CalloutHelpers.GetHeadingForVehicleAt(vehPos))

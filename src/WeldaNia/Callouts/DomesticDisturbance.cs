@@ -118,7 +118,7 @@ namespace WeldaNia.Callouts
                     return;
                 }
                 // Check if player arrests suspect
-                if (_male != null && _male.Exists() && LSPD_First_Response.Mod.API.Functions.IsPedArrested(_male))
+                if (_male != null && _male.Exists() && Functions.IsPedArrested(_male))
                 {
                     Game.DisplaySubtitle("~g~Subject arrested. Code 4.", 3000);
                     Statistics.RecordCompleted(CalloutName);
@@ -176,7 +176,7 @@ namespace WeldaNia.Callouts
                 {
                     if (_male != null && _male.Exists())
                     {
-                        if (LSPD_First_Response.Mod.API.Functions.IsPedArrested(_male))
+                        if (Functions.IsPedArrested(_male))
                         {
                             Game.DisplaySubtitle("~g~Suspect in custody. Code 4.", 3000);
                             Statistics.RecordCompleted(CalloutName);
@@ -255,9 +255,9 @@ namespace WeldaNia.Callouts
                     if (_male != null && _male.Exists() && !_male.IsDead)
                     {
                         _male.BlockPermanentEvents = false;
-                        LHandle pursuit = LSPD_First_Response.Mod.API.Functions.CreatePursuit();
-                        LSPD_First_Response.Mod.API.Functions.AddPedToPursuit(pursuit, _male);
-                        LSPD_First_Response.Mod.API.Functions.SetPursuitIsActiveForPlayer(pursuit, true);
+                        LHandle pursuit = Functions.CreatePursuit();
+                        Functions.AddPedToPursuit(pursuit, _male);
+                        Functions.SetPursuitIsActiveForPlayer(pursuit, true);
                     }
                     break;
 

@@ -267,7 +267,7 @@ namespace WeldaNia.Callouts
                     {
                         _partyGoers[0].BlockPermanentEvents = false;
                         _partyGoers[0].Inventory.GiveNewWeapon(
-                            CalloutHelpers.Roll(50) ? (WeaponAsset)"WEAPON_KNIFE" : (WeaponAsset)"WEAPON_PISTOL",
+                            CalloutHelpers.Roll(50) ? "WEAPON_KNIFE" : "WEAPON_PISTOL",
                             100, true);
                         _partyGoers[0].Tasks.FightAgainst(Game.LocalPlayer.Character);
                     }

@@ -171,7 +171,7 @@ namespace WeldaNia.Callouts
                             Game.DisplaySubtitle("~r~SUSPECT IS ARMED! Weapon drawn!", 3000);
                             _panhandler.BlockPermanentEvents = false;
                             _panhandler.Inventory.GiveNewWeapon(
-                                CalloutHelpers.Roll(50) ? (WeaponAsset)"WEAPON_KNIFE" : (WeaponAsset)"WEAPON_PISTOL",
+                                CalloutHelpers.Roll(50) ? "WEAPON_KNIFE" : "WEAPON_PISTOL",
                                 100, true);
                             _panhandler.Tasks.FightAgainst(Game.LocalPlayer.Character);
                             break;

@@ -58,7 +58,7 @@ namespace WeldaNia.Callouts
             NativeFunction.Natives.TASK_START_SCENARIO_IN_PLACE(_driver1, "WORLD_HUMAN_STAND_IMPATIENT", 0, true);
             NativeFunction.Natives.TASK_START_SCENARIO_IN_PLACE(_driver2, "WORLD_HUMAN_STAND_IMPATIENT", 0, true);
 
-            _blip = new Rage.Blip(_driver1) { Color = System.Drawing.Color.Orange };
+            _blip = new Blip(_driver1) { Color = Color.Orange };
             _blip.IsRouteEnabled = true;
             CalloutHelpers.DisplayNotification("~b~Dispatch", "~o~Road Rage Incident", "Two drivers involved in a road rage altercation. Respond and de-escalate.");
             return base.OnCalloutAccepted();

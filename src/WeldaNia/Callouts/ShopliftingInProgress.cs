@@ -1,10 +1,8 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.Mod.Callouts;
-using Microsoft.CSharp.RuntimeBinder;
 using WeldaNia.Utils;
 using Rage;
 using Rage.Native;

@@ -9,7 +9,7 @@ using Rage;
 namespace WeldaNia.Callouts
 {
     [CalloutInfo("[OC] Traffic Accident", CalloutProbability.Low)]
-    public class TrafficAccident : LSPD_First_Response.Mod.Callouts.Callout
+    public class TrafficAccident : Callout
     {
         private Vector3 _spawnPoint;
         private Vehicle _vehicle1;

@@ -10,7 +10,7 @@ using Rage.Native;
 namespace WeldaNia.Callouts
 {
     [CalloutInfo("[OC] Trespassing Report", CalloutProbability.Medium)]
-    public class TrespassingReport : LSPD_First_Response.Mod.Callouts.Callout
+    public class TrespassingReport : Callout
     {
         private Vector3 _spawnPoint;
         private Ped _suspect;
