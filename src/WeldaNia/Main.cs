@@ -23,18 +23,18 @@ namespace WeldaNia
         public static float SpawnDistMax = 500f;
         public static string ActiveCalloutName = "None";
 
-        // v2.1 settings
+        // Settings menu values.
         public static bool AutoEmsEnabled = false;
         public static int SpawnDistanceSetting = 1; // 0=Near, 1=Medium, 2=Far.
         public static int CalloutFrequencySetting = 1; // 0=Low, 1=Normal, 2=High.
 
-        // v2.2 callout info state
+        // Callout info state.
         public static DateTime CalloutAcceptedTime = DateTime.MinValue;
         public static string CalloutStatus = "None"; // En Route, On Scene, None.
         public static List<string> CalloutHistory = new List<string>(); // Last 5 callout results.
         private const int MaxHistoryEntries = 5;
 
-        // v2.1: Full 30 callout list.
+        // Full 30 callout list.
         public static readonly string[] CalloutNames = new string[]
         {
             // Original 10
